@@ -121,5 +121,18 @@ namespace PrireVex.Tests
                 Application.DoEvents();
             Assert.False(zamanlayici.Enabled);
         }
+
+        [Fact]
+        public void FormYarat_IndirilenStarterdanGirisFormunuAcar()
+        {
+            MethodInfo formYarat = typeof(Updater).Assembly.GetType("PrireVex.Program")
+                .GetMethod("FormYarat", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.Null(formYarat.Invoke(null, null));
+
+            SunucuBaslat();
+            Assert.True(new Updater(false).Basla());
+            using (Form form = (Form)formYarat.Invoke(null, null))
+                Assert.Equal("ElmeRenHBYSGirisForm", form.GetType().Name);
+        }
     }
 }
