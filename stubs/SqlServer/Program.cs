@@ -173,10 +173,11 @@ namespace SqlServer
                 yazici.Write((byte)Kolonlar[kolon].Length);
                 yazici.Write(Encoding.Unicode.GetBytes(Kolonlar[kolon]));
             }
+            int filtreKolonu = Array.IndexOf(Kolonlar, eslesme.Groups[3].Value);
             long satirSayisi = 0;
             foreach (string dosya in Directory.GetFiles(klasor).OrderBy(d => d))
             {
-                if (eslesme.Groups[2].Success && !Equals(Deger(dosya, Array.IndexOf(Kolonlar, eslesme.Groups[3].Value)), parametreler[eslesme.Groups[4].Value]))
+                if (eslesme.Groups[2].Success && !Equals(Deger(dosya, filtreKolonu), parametreler[eslesme.Groups[4].Value]))
                     continue;
                 yazici.Write((byte)0xD1);
                 foreach (int kolon in secilenler)

@@ -33,11 +33,7 @@ namespace PrireVex.Tests
 
         public void Dispose()
         {
-            if (Sunucu != null)
-            {
-                Sunucu.Kill();
-                Sunucu.WaitForExit();
-            }
+            SunucuDurdur();
             SqlConnection.ClearAllPools();
             Directory.SetCurrentDirectory(EskiDizin);
         }
@@ -71,6 +67,16 @@ namespace PrireVex.Tests
                 catch (SocketException) when (DateTime.Now < son)
                 {
                 }
+            }
+        }
+
+        private void SunucuDurdur()
+        {
+            if (Sunucu != null)
+            {
+                Sunucu.Kill();
+                Sunucu.WaitForExit();
+                Sunucu = null;
             }
         }
 
@@ -114,9 +120,7 @@ namespace PrireVex.Tests
             Assert.True(updateOlustu);
             Assert.False(File.Exists(Path.Combine(CalismaDizini, "ElmeRenStarter.DLL")));
 
-            Sunucu.Kill();
-            Sunucu.WaitForExit();
-            Sunucu = null;
+            SunucuDurdur();
             for (DateTime son = DateTime.Now.AddSeconds(30); zamanlayici.Enabled && DateTime.Now < son; )
                 Application.DoEvents();
             Assert.False(zamanlayici.Enabled);
