@@ -32,7 +32,7 @@ namespace PrireVex
                     DLLAssembly = Assembly.LoadFrom(Directory.GetCurrentDirectory() + "\\ElmeRenStarter.DLL");
                 }
                 catch
-                { }
+                { throw; }
                 Type[] asstypes = DLLAssembly.GetTypes();
                 for (int i = 0; i < asstypes.Length; i++)
                 {
@@ -46,8 +46,9 @@ namespace PrireVex
                 }
                 return mainForm;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
                 return null;
             }
         }

@@ -127,11 +127,25 @@ namespace PrireVex.Tests
         }
 
         [Fact]
-        public void FormYarat_IndirilenStarterdanGirisFormunuAcar()
+        public void FormYarat_StarterYoksaHatayiGosterir_IndirilenStarterdanGirisFormunuAcar()
         {
             MethodInfo formYarat = typeof(Updater).Assembly.GetType("PrireVex.Program")
                 .GetMethod("FormYarat", BindingFlags.NonPublic | BindingFlags.Static);
-            Assert.Null(formYarat.Invoke(null, null));
+            bool hataGosterildi = false;
+            using (System.Windows.Forms.Timer kapatici = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                kapatici.Tick += (s, e) =>
+                {
+                    if (Application.OpenForms.Count > 0)
+                    {
+                        hataGosterildi = true;
+                        Application.OpenForms[0].Close();
+                    }
+                };
+                kapatici.Start();
+                Assert.Null(formYarat.Invoke(null, null));
+            }
+            Assert.True(hataGosterildi);
 
             SunucuBaslat();
             Assert.True(new Updater(false).Basla());
