@@ -13,8 +13,7 @@ namespace PrireVex
         [STAThread]
         static void Main()
         {
-            PrireVex.Updater updt = new Updater(false);
-            updt.Basla();
+            new Updater(false).Basla();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Form newForm = FormYarat();
