@@ -1,10 +1,8 @@
 using System;
 using System.IO;
-using System.IO.IsolatedStorage;
 using System.Text;
 using System.Security.Cryptography;
 using System.Xml;
-using System.Security.Policy;
 using System.Data.SqlClient;
 using System.Collections.Generic;
 
@@ -308,10 +306,6 @@ namespace PrireVex
             catch (Exception)
             {
                 throw;
-            }
-            finally
-            {
-
             }
         }
 
