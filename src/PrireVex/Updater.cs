@@ -62,7 +62,7 @@ namespace PrireVex
             try
             {
                 byte[] keyArray;
-                byte[] toEncryptArray = Convert.FromBase64String(source);
+                byte[] toDecryptArray = Convert.FromBase64String(source);
                 if (useHashing)
                 {
                     MD5CryptoServiceProvider hashmd5 = new MD5CryptoServiceProvider();
@@ -77,8 +77,8 @@ namespace PrireVex
                 tdes.Mode = CipherMode.ECB;
                 ICryptoTransform cTransform = tdes.CreateDecryptor();
                 byte[] resultArray =
-                cTransform.TransformFinalBlock(toEncryptArray, 0,
-                toEncryptArray.Length);
+                cTransform.TransformFinalBlock(toDecryptArray, 0,
+                toDecryptArray.Length);
                 tdes.Clear();
                 return System.Text.Encoding.UTF8.GetString(resultArray);
             }
